@@ -8,12 +8,16 @@ using System.IO;
 using System.Xml.Serialization;
 using System.Drawing.Imaging;
 using ICSharpCode.SharpZipLib;
+using ICSharpCode.SharpZipLib.GZip;
+using System.Text;
 
 namespace WTD_Editor
 {
     public partial class Form1 : Form
     {
         private String version = "0.5";
+        private Map map;
+        private bool refresh;
 
         public Form1()
         {
@@ -74,6 +78,8 @@ namespace WTD_Editor
                 evolist.Add(i + 1);
             }
             comboBox9.DataSource = evolist;
+            // a combo bound to map.monsters would otherwise move listBox3's selection
+            comboBox1.BindingContext = new BindingContext();
 
             //clan
             textBox45.MaxLength = 19;
@@ -1030,6 +1036,1043 @@ namespace WTD_Editor
             {
                 textBox2.Text = map.welcome;
             }
+        }
+
+    
+
+        private int readNumber(TextBox textBox, int value, int max = int.MaxValue)
+        {
+            try
+            {
+                int tmp = Convert.ToInt32(textBox.Text);
+                if (tmp >= 0 && tmp <= max)
+                {
+                    value = tmp;
+                }
+                else if (tmp > max)
+                {
+                    value = max;
+                }
+                textBox.Text = value.ToString();
+            }
+            catch (Exception)
+            {
+                textBox.Text = value.ToString();
+            }
+            return value;
+        }
+
+        private int nextIcon(int icon_idx)
+        {
+            return (icon_idx + 1) % (Resources.icons.Height / 16);
+        }
+
+        private Round round()
+        {
+            return map.rounds[listBox2.SelectedIndex];
+        }
+
+        private Monster monster()
+        {
+            return map.monsters[listBox3.SelectedIndex];
+        }
+
+        private Effect immune()
+        {
+            return monster().immunes[((int)numericUpDown1.Value) - 1];
+        }
+
+        private Tower tower()
+        {
+            return map.towers[listBox4.SelectedIndex];
+        }
+
+        private Effect special()
+        {
+            return tower().specials[((int)numericUpDown2.Value) - 1];
+        }
+
+        private Clan clan()
+        {
+            return map.clans[listBox6.SelectedIndex];
+        }
+
+        private Evolution evolution()
+        {
+            return map.evolutions[listBox5.SelectedIndex];
+        }
+
+        private void addItem<T>(List<T> list, T item, ListBox listBox)
+        {
+            list.Add(item);
+            refreshValues();
+            listBox.SelectedIndex = list.Count - 1;
+        }
+
+        private void removeItem<T>(List<T> list, T item)
+        {
+            list.Remove(item);
+            refreshValues();
+            tabControl1_SelectedIndexChanged(this, EventArgs.Empty);
+        }
+
+        private void addEffect(List<Effect> effects, NumericUpDown numericUpDown)
+        {
+            effects.Add(new Effect());
+            numericUpDown.Maximum = effects.Count;
+            numericUpDown.Value = effects.Count;
+        }
+
+        private void removeEffect(List<Effect> effects, NumericUpDown numericUpDown)
+        {
+            if (effects.Count > 0)
+            {
+                effects.RemoveAt(((int)numericUpDown.Value) - 1);
+            }
+        }
+
+        private void tabControl1_SelectedIndexChanged(object sender, EventArgs e)
+        {
+            refreshMonster();
+            refreshTower();
+            refreshRound();
+            refreshClan();
+            refreshEvolution();
+        }
+
+        //properties
+        private void textBox3_TextChanged(object sender, EventArgs e)
+        {
+            map.presentation = textBox3.Text;
+        }
+
+        private void textBox53_TextChanged(object sender, EventArgs e)
+        {
+            map.author = textBox53.Text;
+        }
+
+        private void textBox54_TextChanged(object sender, EventArgs e)
+        {
+            map.contact = textBox54.Text;
+        }
+
+        private void textBox55_TextChanged(object sender, EventArgs e)
+        {
+            map.map_version = textBox55.Text;
+        }
+
+        private void textBox17_TextChanged(object sender, EventArgs e)
+        {
+            map.start_x = readNumber(textBox17, map.start_x, 128);
+        }
+
+        private void textBox33_TextChanged(object sender, EventArgs e)
+        {
+            map.start_y = readNumber(textBox33, map.start_y, 128);
+        }
+
+        private void checkBox9_CheckedChanged(object sender, EventArgs e)
+        {
+            map.w3_damage_style = checkBox9.Checked;
+        }
+
+        private void checkBox12_CheckedChanged(object sender, EventArgs e)
+        {
+            map.use_fast_pathfinder = checkBox12.Checked;
+        }
+
+        private void radioButton1_CheckedChanged(object sender, EventArgs e)
+        {
+            RadioButton[] colors = { radioButton1, radioButton2, radioButton3, radioButton4 };
+            int checkedIdx = Array.FindIndex(colors, r => r.Checked);
+            if (checkedIdx >= 0)
+            {
+                map.minimap_colors = checkedIdx;
+            }
+        }
+
+        //design
+        private void button3_Click(object sender, EventArgs e)
+        {
+            if (map.map_Width == 0 || map.map_Height == 0)
+            {
+                System.Windows.Forms.MessageBox.Show("Set the width and height of the map first.");
+                return;
+            }
+            map.tilemap = new TileMap(map.map_Width, map.map_Height, 0);
+            map.waypoints.Clear();
+            button4_Click(sender, e);
+        }
+
+        private void button4_Click(object sender, EventArgs e)
+        {
+            using (EditMap em = new EditMap(map))
+            {
+                em.ShowDialog(this);
+            }
+            refreshDesign();
+        }
+
+        private void button33_Click(object sender, EventArgs e)
+        {
+            map.tilemap = null;
+            map.waypoints.Clear();
+            refreshDesign();
+        }
+
+        //round
+        private void listBox2_SelectedIndexChanged(object sender, EventArgs e)
+        {
+            refreshRound();
+        }
+
+        private void button5_Click(object sender, EventArgs e)
+        {
+            addItem(map.rounds, new Round { comment = "Round " + (map.rounds.Count + 1) }, listBox2);
+        }
+
+        private void button6_Click(object sender, EventArgs e)
+        {
+            if (listBox2.SelectedIndex >= 0)
+            {
+                removeItem(map.rounds, round());
+            }
+        }
+
+        private void textBox15_TextChanged(object sender, EventArgs e)
+        {
+            if (refresh)
+            {
+                round().comment = textBox15.Text;
+                listBox2.Invalidate();
+            }
+        }
+
+        private void comboBox1_SelectedIndexChanged(object sender, EventArgs e)
+        {
+            if (refresh)
+            {
+                round().type = (Monster)comboBox1.SelectedItem;
+            }
+        }
+
+        private void textBox18_TextChanged(object sender, EventArgs e)
+        {
+            if (refresh)
+            {
+                round().nextround_delay = readNumber(textBox18, round().nextround_delay);
+            }
+        }
+
+        private void textBox19_TextChanged(object sender, EventArgs e)
+        {
+            if (refresh)
+            {
+                round().gold_bonus = readNumber(textBox19, round().gold_bonus);
+            }
+        }
+
+        private void numericUpDown3_ValueChanged(object sender, EventArgs e)
+        {
+            if (refresh)
+            {
+                refreshRound();
+            }
+        }
+
+        private void textBox16_TextChanged(object sender, EventArgs e)
+        {
+            if (refresh)
+            {
+                Round r = round();
+                int path = (int)numericUpDown3.Value;
+                if (path == 1)
+                {
+                    r.number = readNumber(textBox16, r.number);
+                }
+                else
+                {
+                    r.paths_number[path - 2] = readNumber(textBox16, r.paths_number[path - 2]);
+                }
+            }
+        }
+
+        private void comboBox13_SelectedIndexChanged(object sender, EventArgs e)
+        {
+            if (refresh)
+            {
+                int path = (int)numericUpDown3.Value;
+                if (path == 1)
+                {
+                    round().spawn_rate = comboBox13.SelectedIndex;
+                }
+                else
+                {
+                    round().paths_spawn_rate[path - 2] = comboBox13.SelectedIndex;
+                }
+            }
+        }
+
+        private void comboBox18_SelectedIndexChanged(object sender, EventArgs e)
+        {
+            if (refresh)
+            {
+                round().mps_method = comboBox18.SelectedIndex;
+            }
+        }
+
+        //monster
+        private void listBox3_SelectedIndexChanged(object sender, EventArgs e)
+        {
+            refreshMonster();
+        }
+
+        private void button7_Click(object sender, EventArgs e)
+        {
+            addItem(map.monsters, new Monster { name = "Monster " + (map.monsters.Count + 1) }, listBox3);
+        }
+
+        private void button8_Click(object sender, EventArgs e)
+        {
+            if (listBox3.SelectedIndex >= 0)
+            {
+                Monster m = monster();
+                foreach (Round r in map.rounds)
+                {
+                    if (r.type == m)
+                    {
+                        r.type = null;
+                    }
+                }
+                removeItem(map.monsters, m);
+            }
+        }
+
+        private void textBox28_TextChanged(object sender, EventArgs e)
+        {
+            if (refresh)
+            {
+                monster().name = textBox28.Text;
+                listBox3.Invalidate();
+            }
+        }
+
+        private void comboBox12_SelectedIndexChanged(object sender, EventArgs e)
+        {
+            if (refresh)
+            {
+                monster().type = comboBox12.SelectedIndex;
+                refreshMonster();
+            }
+        }
+
+        private void comboBox14_SelectedIndexChanged(object sender, EventArgs e)
+        {
+            if (refresh)
+            {
+                monster().pal = (int)Enum.Parse(typeof(Map.M_PAL), comboBox14.Text);
+                refreshMonster();
+            }
+        }
+
+        private void checkBox2_CheckedChanged(object sender, EventArgs e)
+        {
+            if (refresh)
+            {
+                monster().invisible = checkBox2.Checked;
+            }
+        }
+
+        private void checkBox10_CheckedChanged(object sender, EventArgs e)
+        {
+            if (refresh)
+            {
+                monster().ghost = checkBox10.Checked;
+            }
+        }
+
+        private void checkBox11_CheckedChanged(object sender, EventArgs e)
+        {
+            if (refresh)
+            {
+                monster().size = checkBox11.Checked ? 2 : 1;
+            }
+        }
+
+        private void textBox26_TextChanged(object sender, EventArgs e)
+        {
+            if (refresh)
+            {
+                monster().gold_bonus = readNumber(textBox26, monster().gold_bonus);
+            }
+        }
+
+        private void textBox27_TextChanged(object sender, EventArgs e)
+        {
+            if (refresh)
+            {
+                monster().life = readNumber(textBox27, monster().life);
+            }
+        }
+
+        private void textBox29_TextChanged(object sender, EventArgs e)
+        {
+            if (refresh)
+            {
+                monster().armor = readNumber(textBox29, monster().armor);
+            }
+        }
+
+        private void comboBox2_SelectedIndexChanged(object sender, EventArgs e)
+        {
+            if (refresh)
+            {
+                monster().speed = comboBox2.SelectedIndex;
+            }
+        }
+
+        private void comboBox3_SelectedIndexChanged(object sender, EventArgs e)
+        {
+            if (refresh)
+            {
+                monster().anim_speed = comboBox3.SelectedIndex;
+            }
+        }
+
+        private void button10_Click(object sender, EventArgs e)
+        {
+            addEffect(monster().immunes, numericUpDown1);
+            refreshMonster();
+        }
+
+        private void button11_Click(object sender, EventArgs e)
+        {
+            removeEffect(monster().immunes, numericUpDown1);
+            refreshMonster();
+        }
+
+        private void numericUpDown1_ValueChanged(object sender, EventArgs e)
+        {
+            if (refresh)
+            {
+                refreshMonster();
+            }
+        }
+
+        private void comboBox10_SelectedIndexChanged(object sender, EventArgs e)
+        {
+            if (refresh)
+            {
+                immune().type = comboBox10.SelectedIndex;
+                refreshMonster();
+            }
+        }
+
+        private void textBox30_TextChanged(object sender, EventArgs e)
+        {
+            if (refresh)
+            {
+                immune().param1 = readNumber(textBox30, immune().param1);
+            }
+        }
+
+        private void textBox31_TextChanged(object sender, EventArgs e)
+        {
+            if (refresh)
+            {
+                immune().param2 = readNumber(textBox31, immune().param2);
+            }
+        }
+
+        private void textBox32_TextChanged(object sender, EventArgs e)
+        {
+            if (refresh)
+            {
+                immune().param3 = readNumber(textBox32, immune().param3);
+            }
+        }
+
+        //tower
+        private void listBox4_SelectedIndexChanged(object sender, EventArgs e)
+        {
+            refreshTower();
+        }
+
+        private void button12_Click(object sender, EventArgs e)
+        {
+            addItem(map.towers, new Tower { name = "Tower " + (map.towers.Count + 1) }, listBox4);
+        }
+
+        private void button13_Click(object sender, EventArgs e)
+        {
+            if (listBox4.SelectedIndex >= 0)
+            {
+                Tower t = tower();
+                foreach (Evolution evo in map.evolutions)
+                {
+                    evo.towers.Remove(t);
+                }
+                foreach (Tower t2 in map.towers)
+                {
+                    t2.upgrades.Remove(t);
+                }
+                removeItem(map.towers, t);
+            }
+        }
+
+        private void textBox43_TextChanged(object sender, EventArgs e)
+        {
+            if (refresh)
+            {
+                tower().name = textBox43.Text;
+                listBox4.Invalidate();
+            }
+        }
+
+        private void textBox44_TextChanged(object sender, EventArgs e)
+        {
+            if (refresh)
+            {
+                tower().desc = textBox44.Text;
+            }
+        }
+
+        private void comboBox9_SelectedIndexChanged(object sender, EventArgs e)
+        {
+            if (refresh)
+            {
+                tower().evo_min = comboBox9.SelectedIndex;
+            }
+        }
+
+        private void checkBox4_CheckedChanged(object sender, EventArgs e)
+        {
+            if (refresh)
+            {
+                tower().air = checkBox4.Checked;
+            }
+        }
+
+        private void checkBox5_CheckedChanged(object sender, EventArgs e)
+        {
+            if (refresh)
+            {
+                tower().ground = checkBox5.Checked;
+            }
+        }
+
+        private void textBox42_TextChanged(object sender, EventArgs e)
+        {
+            if (refresh)
+            {
+                tower().price = readNumber(textBox42, tower().price);
+            }
+        }
+
+        private void textBox41_TextChanged(object sender, EventArgs e)
+        {
+            if (refresh)
+            {
+                tower().min_damage = readNumber(textBox41, tower().min_damage);
+            }
+        }
+
+        private void textBox40_TextChanged(object sender, EventArgs e)
+        {
+            if (refresh)
+            {
+                tower().max_damage = readNumber(textBox40, tower().max_damage);
+            }
+        }
+
+        private void comboBox8_SelectedIndexChanged(object sender, EventArgs e)
+        {
+            if (refresh)
+            {
+                tower().reload = (Map.A_RELOAD)comboBox8.SelectedIndex;
+            }
+        }
+
+        private void comboBox7_SelectedIndexChanged(object sender, EventArgs e)
+        {
+            if (refresh)
+            {
+                tower().range = (Map.A_RANGE)comboBox7.SelectedIndex;
+            }
+        }
+
+        private void comboBox6_SelectedIndexChanged(object sender, EventArgs e)
+        {
+            if (refresh)
+            {
+                tower().speed = comboBox6.SelectedIndex;
+            }
+        }
+
+        private void comboBox4_SelectedIndexChanged(object sender, EventArgs e)
+        {
+            if (refresh)
+            {
+                tower().attack_type = comboBox4.SelectedIndex;
+                refreshTower();
+            }
+        }
+
+        private void comboBox5_SelectedIndexChanged(object sender, EventArgs e)
+        {
+            if (refresh)
+            {
+                tower().sound = comboBox5.SelectedIndex;
+            }
+        }
+
+        private void pictureBox3_Click(object sender, EventArgs e)
+        {
+            tower().icon_idx = nextIcon(tower().icon_idx);
+            refreshTower();
+        }
+
+        private void pictureBox2_Click(object sender, EventArgs e)
+        {
+            Tower t = tower();
+            t.gfx_idx++;
+            if (t.gfx_idx >= pictureBox2.Image.Height / 32)
+            {
+                t.gfx_idx = 0;
+                t.pal = t.pal % 3 + 1;
+            }
+            refreshTower();
+        }
+
+        private void button14_Click(object sender, EventArgs e)
+        {
+            addEffect(tower().specials, numericUpDown2);
+            refreshTower();
+        }
+
+        private void button15_Click(object sender, EventArgs e)
+        {
+            removeEffect(tower().specials, numericUpDown2);
+            refreshTower();
+        }
+
+        private void numericUpDown2_ValueChanged(object sender, EventArgs e)
+        {
+            if (refresh)
+            {
+                refreshTower();
+            }
+        }
+
+        private void comboBox11_SelectedIndexChanged(object sender, EventArgs e)
+        {
+            if (refresh)
+            {
+                special().type = comboBox11.SelectedIndex;
+                refreshTower();
+            }
+        }
+
+        private void textBox38_TextChanged(object sender, EventArgs e)
+        {
+            if (refresh)
+            {
+                special().param1 = readNumber(textBox38, special().param1);
+            }
+        }
+
+        private void textBox37_TextChanged(object sender, EventArgs e)
+        {
+            if (refresh)
+            {
+                special().param2 = readNumber(textBox37, special().param2);
+            }
+        }
+
+        private void textBox36_TextChanged(object sender, EventArgs e)
+        {
+            if (refresh)
+            {
+                special().param3 = readNumber(textBox36, special().param3);
+            }
+        }
+
+        //clan
+        private void listBox6_SelectedIndexChanged(object sender, EventArgs e)
+        {
+            refreshClan();
+        }
+
+        private void button16_Click(object sender, EventArgs e)
+        {
+            addItem(map.clans, new Clan { name = "Clan " + (map.clans.Count + 1) }, listBox6);
+        }
+
+        private void button17_Click(object sender, EventArgs e)
+        {
+            if (listBox6.SelectedIndex >= 0)
+            {
+                removeItem(map.clans, clan());
+            }
+        }
+
+        private void textBox45_TextChanged(object sender, EventArgs e)
+        {
+            if (refresh)
+            {
+                clan().name = textBox45.Text;
+                listBox6.Invalidate();
+            }
+        }
+
+        private void textBox46_TextChanged(object sender, EventArgs e)
+        {
+            if (refresh)
+            {
+                clan().info = textBox46.Text;
+            }
+        }
+
+        private void pictureBox6_Click(object sender, EventArgs e)
+        {
+            clan().icon_idx = nextIcon(clan().icon_idx);
+            refreshClan();
+        }
+
+        private void button18_Click(object sender, EventArgs e)
+        {
+            if (comboBox17.SelectedItem != null)
+            {
+                clan().evolutions.Add((Evolution)comboBox17.SelectedItem);
+                refreshClan();
+            }
+        }
+
+        private void button19_Click(object sender, EventArgs e)
+        {
+            if (listBox7.SelectedItem != null)
+            {
+                clan().evolutions.Remove((Evolution)listBox7.SelectedItem);
+                refreshClan();
+            }
+        }
+
+        //evolution
+        private void listBox5_SelectedIndexChanged(object sender, EventArgs e)
+        {
+            refreshEvolution();
+        }
+
+        private void button20_Click(object sender, EventArgs e)
+        {
+            addItem(map.evolutions, new Evolution { name = "Evolution " + (map.evolutions.Count + 1) }, listBox5);
+        }
+
+        private void button21_Click(object sender, EventArgs e)
+        {
+            if (listBox5.SelectedIndex >= 0)
+            {
+                Evolution evo = evolution();
+                foreach (Clan c in map.clans)
+                {
+                    c.evolutions.Remove(evo);
+                }
+                removeItem(map.evolutions, evo);
+            }
+        }
+
+        private void textBox47_TextChanged(object sender, EventArgs e)
+        {
+            if (refresh)
+            {
+                evolution().name = textBox47.Text;
+                listBox5.Invalidate();
+            }
+        }
+
+        private void textBox49_TextChanged(object sender, EventArgs e)
+        {
+            if (refresh)
+            {
+                evolution().info = textBox49.Text;
+            }
+        }
+
+        private void textBox50_TextChanged(object sender, EventArgs e)
+        {
+            if (refresh)
+            {
+                evolution().price = readNumber(textBox50, evolution().price);
+            }
+        }
+
+        private void textBox51_TextChanged(object sender, EventArgs e)
+        {
+            if (refresh)
+            {
+                evolution().max_towers = readNumber(textBox51, evolution().max_towers);
+            }
+        }
+
+        private void comboBox16_SelectedIndexChanged(object sender, EventArgs e)
+        {
+            if (refresh)
+            {
+                evolution().min_round = comboBox16.SelectedIndex;
+            }
+        }
+
+        private void pictureBox7_Click(object sender, EventArgs e)
+        {
+            evolution().icon_idx = nextIcon(evolution().icon_idx);
+            refreshEvolution();
+        }
+
+        private void pictureBox8_Click(object sender, EventArgs e)
+        {
+            evolution().build_icon_idx = nextIcon(evolution().build_icon_idx);
+            refreshEvolution();
+        }
+
+        private void button23_Click(object sender, EventArgs e)
+        {
+            if (comboBox15.SelectedItem != null)
+            {
+                evolution().towers.Add((Tower)comboBox15.SelectedItem);
+                refreshEvolution();
+            }
+        }
+
+        private void button24_Click(object sender, EventArgs e)
+        {
+            if (listBox8.SelectedItem != null)
+            {
+                evolution().towers.Remove((Tower)listBox8.SelectedItem);
+                refreshEvolution();
+            }
+        }
+
+        //load
+        private void button1_Click(object sender, EventArgs e)
+        {
+            openFileMap.ShowDialog();
+        }
+
+        private void openFileMap_FileOk(object sender, System.ComponentModel.CancelEventArgs e)
+        {
+            Stream fileStream = null;
+            try
+            {
+                fileStream = openFileMap.OpenFile();
+                XmlSerializer serial = new XmlSerializer(typeof(Map));
+                Map loaded = (Map)serial.Deserialize(fileStream);
+                loaded.fillReferences();
+                map = loaded;
+                refreshAll();
+            }
+            catch (Exception ex)
+            {
+                System.Windows.Forms.MessageBox.Show("Error: " + ex.Message);
+            }
+            finally
+            {
+                if (fileStream != null)
+                {
+                    fileStream.Close();
+                }
+            }
+        }
+
+        //build
+        private void saveFileBuild_FileOk(object sender, System.ComponentModel.CancelEventArgs e)
+        {
+            map.fillIndexes();
+            map.version = version;
+            BinaryWriter bw = null;
+            try
+            {
+                bw = new BinaryWriter(new GZipOutputStream(saveFileBuild.OpenFile()));
+                writeMap(bw);
+            }
+            catch (Exception ex)
+            {
+                System.Windows.Forms.MessageBox.Show("Error: " + ex.Message);
+            }
+            finally
+            {
+                if (bw != null)
+                {
+                    bw.Close();
+                }
+            }
+        }
+
+        private void writeString(BinaryWriter bw, String s, int size)
+        {
+            byte[] buffer = new byte[size];
+            byte[] text = Encoding.GetEncoding(28591).GetBytes(s ?? "");
+            Array.Copy(text, buffer, Math.Min(text.Length, size - 1));
+            bw.Write(buffer);
+        }
+
+        private void writeList(BinaryWriter bw, List<int> values)
+        {
+            bw.Write(values.Count);
+            foreach (int v in values)
+            {
+                bw.Write(v);
+            }
+        }
+
+        private void writeEffects(BinaryWriter bw, List<Effect> effects)
+        {
+            bw.Write(effects.Count);
+            foreach (Effect ef in effects)
+            {
+                bw.Write(ef.type);
+                bw.Write(ef.param1);
+                bw.Write(ef.param2);
+                bw.Write(ef.param3);
+            }
+        }
+
+        private void writeImage(BinaryWriter bw, Bitmap image)
+        {
+            bw.Write(image.Width);
+            bw.Write(image.Height);
+            for (int i = 0; i < 256; i++)
+            {
+                Color c = i < image.Palette.Entries.Length ? image.Palette.Entries[i] : Color.Black;
+                bw.Write(c.R);
+                bw.Write(c.G);
+                bw.Write(c.B);
+            }
+            BitmapData data = image.LockBits(new Rectangle(0, 0, image.Width, image.Height), ImageLockMode.ReadOnly, PixelFormat.Format8bppIndexed);
+            byte[] row = new byte[image.Width];
+            for (int y = 0; y < image.Height; y++)
+            {
+                System.Runtime.InteropServices.Marshal.Copy(data.Scan0 + y * data.Stride, row, 0, image.Width);
+                bw.Write(row);
+            }
+            image.UnlockBits(data);
+        }
+
+        private void writeMap(BinaryWriter bw)
+        {
+            bw.Write(Encoding.ASCII.GetBytes("MAP"));
+            writeString(bw, map.version, 9);
+            writeString(bw, map.name, textBox1.MaxLength + 1);
+            writeString(bw, map.welcome, textBox2.MaxLength + 1);
+            writeString(bw, map.presentation, textBox3.MaxLength + 1);
+            writeString(bw, map.author, textBox53.MaxLength + 1);
+            writeString(bw, map.contact, textBox54.MaxLength + 1);
+            writeString(bw, map.map_version, textBox55.MaxLength + 1);
+            bw.Write(map.simple_presentation);
+            foreach (int v in new int[] { map.map_Width, map.map_Height, map.spawn_x, map.spawn_y, map.start_x, map.start_y,
+                map.minimap_x_adjust, map.minimap_y_adjust, map.gold_start, map.initial_bonus })
+            {
+                bw.Write(v);
+            }
+            bw.Write(map.timed_gold);
+            foreach (int v in new int[] { map.lifes, map.sell_pct, map.max_towers_start, map.init_delay })
+            {
+                bw.Write(v);
+            }
+            bw.Write(map.w3_damage_style);
+            bw.Write(map.use_fast_pathfinder);
+            bw.Write(map.minimap_colors);
+            bw.Write(map.num_paths);
+
+            bw.Write(map.monsters.Count);
+            foreach (Monster m in map.monsters)
+            {
+                writeString(bw, m.name, textBox28.MaxLength + 1);
+                bw.Write(m.type);
+                bw.Write(m.pal);
+                bw.Write(m.invisible);
+                bw.Write(m.ghost);
+                foreach (int v in new int[] { m.size, m.gold_bonus, m.life, m.armor, m.speed, m.anim_speed })
+                {
+                    bw.Write(v);
+                }
+                writeEffects(bw, m.immunes);
+            }
+
+            bw.Write(map.towers.Count);
+            foreach (Tower t in map.towers)
+            {
+                writeString(bw, t.name, textBox43.MaxLength + 1);
+                writeString(bw, t.desc, textBox44.MaxLength + 1);
+                bw.Write(t.evo_min);
+                bw.Write(t.air);
+                bw.Write(t.ground);
+                foreach (int v in new int[] { t.price, t.min_damage, t.max_damage, (int)t.reload, (int)t.range, t.speed,
+                    t.attack_type, t.sound, t.icon_idx, t.gfx_idx, t.pal })
+                {
+                    bw.Write(v);
+                }
+                writeEffects(bw, t.specials);
+                writeList(bw, t.upgrades_idx);
+            }
+
+            bw.Write(map.rounds.Count);
+            foreach (Round r in map.rounds)
+            {
+                writeString(bw, r.comment, textBox15.MaxLength + 1);
+                bw.Write(r.type_idx);
+                bw.Write(r.number);
+                bw.Write(r.spawn_rate);
+                for (int i = 0; i < Map.MAX_PATHS - 1; i++)
+                {
+                    bw.Write(r.paths_number[i]);
+                    bw.Write(r.paths_spawn_rate[i]);
+                }
+                bw.Write(r.nextround_delay);
+                bw.Write(r.gold_bonus);
+                bw.Write(r.mps_method);
+            }
+
+            bw.Write(map.evolutions.Count);
+            foreach (Evolution evo in map.evolutions)
+            {
+                writeString(bw, evo.name, textBox47.MaxLength + 1);
+                writeString(bw, evo.info, textBox49.MaxLength + 1);
+                foreach (int v in new int[] { evo.price, evo.max_towers, evo.min_round, evo.icon_idx, evo.build_icon_idx })
+                {
+                    bw.Write(v);
+                }
+                writeList(bw, evo.towers_idx);
+            }
+
+            bw.Write(map.clans.Count);
+            foreach (Clan c in map.clans)
+            {
+                writeString(bw, c.name, textBox45.MaxLength + 1);
+                writeString(bw, c.info, textBox46.MaxLength + 1);
+                bw.Write(c.icon_idx);
+                writeList(bw, c.evolutions_idx);
+            }
+
+            bw.Write(map.waypoints.Count);
+            foreach (Waypoint w in map.waypoints)
+            {
+                bw.Write(w.x);
+                bw.Write(w.y);
+                bw.Write(w.path);
+            }
+
+            bw.Write(map.tilemap.tileset);
+            bw.Write(map.tilemap.width);
+            bw.Write(map.tilemap.height);
+            for (int y = 0; y < map.tilemap.height; y++)
+            {
+                for (int x = 0; x < map.tilemap.width; x++)
+                {
+                    bw.Write((byte)map.tilemap.tilemap[x][y]);
+                }
+            }
+            writeImage(bw, map.minimap);
+            writeImage(bw, new OctreeQuantizer(255, 8).Quantize(map.gfxmap));
         }
 
     }

@@ -1,0 +1,7 @@
+namespace WTD_Editor
+{
+    public class Waypoint
+    {
+        public int x, y, path;
+    }
+}
