@@ -1112,6 +1112,8 @@ namespace WTD_Editor
         private void removeItem<T>(List<T> list, T item)
         {
             list.Remove(item);
+            // the list's position would otherwise stay past its new end
+            ((CurrencyManager)BindingContext[list]).Refresh();
             refreshValues();
             tabControl1_SelectedIndexChanged(this, EventArgs.Empty);
         }
