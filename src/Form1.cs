@@ -1109,11 +1109,16 @@ namespace WTD_Editor
             listBox.SelectedIndex = list.Count - 1;
         }
 
-        private void removeItem<T>(List<T> list, T item)
+        // a list bound to a control keeps its position: past its new end, rebinding it throws
+        private void removeFrom<T>(List<T> list, T item)
         {
             list.Remove(item);
-            // the list's position would otherwise stay past its new end
             ((CurrencyManager)BindingContext[list]).Refresh();
+        }
+
+        private void removeItem<T>(List<T> list, T item)
+        {
+            removeFrom(list, item);
             refreshValues();
             tabControl1_SelectedIndexChanged(this, EventArgs.Empty);
         }
@@ -1512,7 +1517,7 @@ namespace WTD_Editor
                 Tower t = tower();
                 foreach (Evolution evo in map.evolutions)
                 {
-                    evo.towers.Remove(t);
+                    removeFrom(evo.towers, t);
                 }
                 foreach (Tower t2 in map.towers)
                 {
@@ -1754,7 +1759,7 @@ namespace WTD_Editor
         {
             if (listBox7.SelectedItem != null)
             {
-                clan().evolutions.Remove((Evolution)listBox7.SelectedItem);
+                removeFrom(clan().evolutions, (Evolution)listBox7.SelectedItem);
                 refreshClan();
             }
         }
@@ -1777,7 +1782,7 @@ namespace WTD_Editor
                 Evolution evo = evolution();
                 foreach (Clan c in map.clans)
                 {
-                    c.evolutions.Remove(evo);
+                    removeFrom(c.evolutions, evo);
                 }
                 removeItem(map.evolutions, evo);
             }
@@ -1849,7 +1854,7 @@ namespace WTD_Editor
         {
             if (listBox8.SelectedItem != null)
             {
-                evolution().towers.Remove((Tower)listBox8.SelectedItem);
+                removeFrom(evolution().towers, (Tower)listBox8.SelectedItem);
                 refreshEvolution();
             }
         }

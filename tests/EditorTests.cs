@@ -284,6 +284,10 @@ public class EditorTests : IDisposable
         Assert.Equal(new[] { 400, 4, 1 }, new[] { evo.price, evo.min_round, evo.build_icon_idx });
         Assert.Same(map.towers[0], evo.towers.Single());
         Assert.False(C<ComboBox>("comboBox15").Enabled);
+        C<ListBox>("listBox8").SelectedIndex = 0;
+        Click("button24");
+        Assert.Empty(evo.towers);
+        Click("button23");
         Add(5, "button16");
         Text("textBox45", "Orcs");
         Click("button18");
