@@ -1038,8 +1038,6 @@ namespace WTD_Editor
             }
         }
 
-    
-
         private int readNumber(TextBox textBox, int value, int max = int.MaxValue)
         {
             try
