@@ -194,8 +194,11 @@ public class EditorTests : IDisposable
         C<NumericUpDown>("numericUpDown3").Value = 3;
         Assert.Equal(1, C<NumericUpDown>("numericUpDown3").Value);
         Assert.Equal("10", C<TextBox>("textBox16").Text);
+        // choosing another monster on the Monsters tab leaves the round's own
+        Add(3, "button7");
+        Assert.Same(map.monsters[0], r.type);
         // a removed monster leaves its rounds without one
-        Tab(3);
+        C<ListBox>("listBox3").SelectedIndex = 0;
         Click("button8");
         Assert.Null(r.type);
     }
@@ -368,7 +371,7 @@ public class EditorTests : IDisposable
     public void BuildWritesTheCompiledMap()
     {
         NewMap(8, 8, new Point(0, 0), new Point(7, 7));
-        Text("textBox1", "ABCDEFGHIJKLMNOPQRSTUVW");
+        map.name = "ABCDEFGHIJKLMNOPQRSTUVWXYZ";
         Add(3, "button7");
         Click("button7");
         Add(2, "button5");
@@ -386,8 +389,8 @@ public class EditorTests : IDisposable
         }
         byte[] data = ms.ToArray();
         string text = Encoding.ASCII.GetString(data);
-        Assert.StartsWith("MAP0.5\0\0\0\0\0\0ABCDEFGHIJKLMNOPQRSTUVW\0", text);
-        int comment = text.IndexOf("Wave A");
+        Assert.StartsWith("MAP0.5\0\0\0\0\0\0ABCDEFGHIJKLMNOPQRSTUVW\0", text, StringComparison.Ordinal);
+        int comment = text.IndexOf("Wave A", StringComparison.Ordinal);
         Assert.Equal(1, BitConverter.ToInt32(data, comment + 64));
         // the map ends with the quantized map picture: 128 x 128 pixels after its palette
         Assert.Equal(128, BitConverter.ToInt32(data, data.Length - 128 * 128 - 768 - 8));
