@@ -1945,9 +1945,10 @@ namespace WTD_Editor
         {
             bw.Write(image.Width);
             bw.Write(image.Height);
+            Color[] palette = image.Palette.Entries;
             for (int i = 0; i < 256; i++)
             {
-                Color c = i < image.Palette.Entries.Length ? image.Palette.Entries[i] : Color.Black;
+                Color c = i < palette.Length ? palette[i] : Color.Black;
                 bw.Write(c.R);
                 bw.Write(c.G);
                 bw.Write(c.B);
