@@ -630,6 +630,7 @@ namespace WTD_Editor
             if (map.tilemap != null)
             {
                 EditMap em = new EditMap(map);
+                if (pictureBox10.Image != null) pictureBox10.Image.Dispose();
                 pictureBox10.Image = em.mapbuffer;
                 map.gfxmap = em.mapbuffer;
                 button33.Enabled = true;
@@ -648,7 +649,7 @@ namespace WTD_Editor
                     width = (int)Math.Round((62 / newsize), 0);
                 }
                 Graphics g = Graphics.FromImage(b);
-                g.FillRectangle(new SolidBrush(Color.FromArgb(255,0,0,0)), new Rectangle(0,0,58,62));
+                g.FillRectangle(Brushes.Black, new Rectangle(0,0,58,62));
                 int x = (58 - width) / 2;
                 int y = (62 - height) / 2;
                 g.DrawImage(em.mapbuffer, new Rectangle(x, y, 58 - (2*x), 62 - (2*y)), new Rectangle(0, 0, em.mapbuffer.Width, em.mapbuffer.Height), GraphicsUnit.Pixel);
@@ -656,6 +657,7 @@ namespace WTD_Editor
                 OctreeQuantizer quantizer = new OctreeQuantizer(255, 8);
                 System.Drawing.Bitmap bbbb = quantizer.Quantize(b);
                 b.Dispose();
+                if (pictureBox9.Image != null) pictureBox9.Image.Dispose();
                 pictureBox9.Image = bbbb;
                 map.minimap = bbbb;
                 em.Dispose();
