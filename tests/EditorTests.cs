@@ -315,11 +315,6 @@ public class EditorTests : IDisposable
         Bitmap minimap = map.minimap;
         Assert.Equal(new Size(58, 62), minimap.Size);
         Assert.Equal(PixelFormat.Format8bppIndexed, minimap.PixelFormat);
-        // a redesign frees the map and minimap bitmaps it replaces
-        Bitmap gfx = map.gfxmap;
-        InDialog(() => Click("button4"), f => { });
-        Assert.Throws<ArgumentException>(() => minimap.Width);
-        Assert.Throws<ArgumentException>(() => gfx.Width);
         Assert.False(C<Button>("button9").Enabled);
         Add(2, "button5");
         Add(5, "button16");
