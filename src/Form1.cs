@@ -640,13 +640,13 @@ namespace WTD_Editor
                 int height = 62;
                 if (em.mapbuffer.Width > em.mapbuffer.Height)
                 {
-                    float newsize = (float)em.mapbuffer.Width / (float)em.mapbuffer.Height;
-                    height = (int)Math.Round((58 / newsize), 0);
+                    float ratio = (float)em.mapbuffer.Width / (float)em.mapbuffer.Height;
+                    height = (int)Math.Round((58 / ratio), 0);
                 }
                 else
                 {
-                    float newsize = (float)em.mapbuffer.Height / (float)em.mapbuffer.Width;
-                    width = (int)Math.Round((62 / newsize), 0);
+                    float ratio = (float)em.mapbuffer.Height / (float)em.mapbuffer.Width;
+                    width = (int)Math.Round((62 / ratio), 0);
                 }
                 Graphics g = Graphics.FromImage(b);
                 g.FillRectangle(Brushes.Black, new Rectangle(0,0,58,62));
@@ -655,11 +655,11 @@ namespace WTD_Editor
                 g.DrawImage(em.mapbuffer, new Rectangle(x, y, 58 - (2*x), 62 - (2*y)), new Rectangle(0, 0, em.mapbuffer.Width, em.mapbuffer.Height), GraphicsUnit.Pixel);
                 g.Dispose();
                 OctreeQuantizer quantizer = new OctreeQuantizer(255, 8);
-                System.Drawing.Bitmap bbbb = quantizer.Quantize(b);
+                Bitmap minimap = quantizer.Quantize(b);
                 b.Dispose();
                 if (pictureBox9.Image != null) pictureBox9.Image.Dispose();
-                pictureBox9.Image = bbbb;
-                map.minimap = bbbb;
+                pictureBox9.Image = minimap;
+                map.minimap = minimap;
                 em.Dispose();
                 if (x < 0) x = 0;
                 if (y < 0) y = 0;
