@@ -35,7 +35,7 @@ namespace WTD_Editor
         {
             InitializeComponent();
             this.map = map;
-            mapbuffer = new Bitmap(map.tilemap.width * 16, map.tilemap.height * 16);
+            mapbuffer = new Bitmap(map.tilemap.width * TileSet.TILE_WIDTH, map.tilemap.height * TileSet.TILE_HEIGHT);
             pictureBox1.Image = mapbuffer;
             comboBox1.Items.AddRange(tilesets.ToArray());
             // Fires comboBox1_SelectedIndexChanged, which renders the map.
@@ -62,20 +62,20 @@ namespace WTD_Editor
 
         private void pictureBox2_MouseDown(object sender, MouseEventArgs e)
         {
-            tile = e.Y / 16 * 8 + e.X / 16;
+            tile = e.Y / TileSet.TILE_HEIGHT * 8 + e.X / TileSet.TILE_WIDTH;
             pictureBox2.Invalidate();
         }
 
         private void pictureBox2_Paint(object sender, PaintEventArgs e)
         {
-            e.Graphics.DrawRectangle(Pens.White, tile % 8 * 16, tile / 8 * 16, 15, 15);
-            e.Graphics.DrawRectangle(Pens.Black, tile % 8 * 16 + 1, tile / 8 * 16 + 1, 13, 13);
+            e.Graphics.DrawRectangle(Pens.White, tile % 8 * TileSet.TILE_WIDTH, tile / 8 * TileSet.TILE_HEIGHT, 15, 15);
+            e.Graphics.DrawRectangle(Pens.Black, tile % 8 * TileSet.TILE_WIDTH + 1, tile / 8 * TileSet.TILE_HEIGHT + 1, 13, 13);
         }
 
         private void pictureBox1_MouseDown(object sender, MouseEventArgs e)
         {
             TileMap tm = map.tilemap;
-            Point p = new Point(e.X / 16, e.Y / 16);
+            Point p = new Point(e.X / TileSet.TILE_WIDTH, e.Y / TileSet.TILE_HEIGHT);
             if (e.X < 0 || e.Y < 0 || p.X >= tm.width || p.Y >= tm.height)
             {
                 return;
@@ -96,7 +96,7 @@ namespace WTD_Editor
                         ts.putAndDrawTile(g, tm, p, tile);
                     }
                 }
-                pictureBox1.Invalidate(new Rectangle(p.X * 16, p.Y * 16, 16, 16));
+                pictureBox1.Invalidate(new Rectangle(p.X * TileSet.TILE_WIDTH, p.Y * TileSet.TILE_HEIGHT, TileSet.TILE_WIDTH, TileSet.TILE_HEIGHT));
             }
             else if (e.Button == MouseButtons.Right)
             {
@@ -121,7 +121,7 @@ namespace WTD_Editor
         private void pictureBox1_MouseMove(object sender, MouseEventArgs e)
         {
             // Dragging paints each cell once, not on every move within it.
-            if (e.Button == MouseButtons.Left && new Point(e.X / 16, e.Y / 16) != last)
+            if (e.Button == MouseButtons.Left && new Point(e.X / TileSet.TILE_WIDTH, e.Y / TileSet.TILE_HEIGHT) != last)
             {
                 pictureBox1_MouseDown(sender, e);
             }
@@ -134,8 +134,8 @@ namespace WTD_Editor
             {
                 if (w.path >= 0 && w.path < n.Length)
                 {
-                    e.Graphics.FillRectangle(colors[w.path], w.x * 16 + 1, w.y * 16 + 1, 14, 14);
-                    e.Graphics.DrawString((++n[w.path]).ToString(), font, Brushes.White, w.x * 16, w.y * 16 + 2);
+                    e.Graphics.FillRectangle(colors[w.path], w.x * TileSet.TILE_WIDTH + 1, w.y * TileSet.TILE_HEIGHT + 1, 14, 14);
+                    e.Graphics.DrawString((++n[w.path]).ToString(), font, Brushes.White, w.x * TileSet.TILE_WIDTH, w.y * TileSet.TILE_HEIGHT + 2);
                 }
             }
         }
