@@ -79,7 +79,7 @@ namespace WTD_Editor
             Color[] entries = palette.Entries;
             for (int e = 0; e < entries.Length; e++)
             {
-                entries[e] = Color.FromArgb(255, 0, 0, 0);
+                entries[e] = Color.Black;
             }
             int paletteCount = 0;
             BuildPalette(root, entries, ref paletteCount);
