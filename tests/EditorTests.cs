@@ -33,14 +33,14 @@ public class EditorTests : IDisposable
         return (T)owner.GetType().GetField(name, Private).GetValue(owner);
     }
 
-    T C<T>(string name)
+    T Field<T>(string name)
     {
         return Get<T>(form, name);
     }
 
     Map map
     {
-        get { return C<Map>("map"); }
+        get { return Field<Map>("map"); }
     }
 
     static void Raise(object target, string method, EventArgs e)
@@ -55,23 +55,23 @@ public class EditorTests : IDisposable
 
     void Click(string control)
     {
-        Raise(C<Control>(control), "OnClick", EventArgs.Empty);
+        Raise(Field<Control>(control), "OnClick", EventArgs.Empty);
     }
 
     void Text(string textBox, string value)
     {
-        C<TextBox>(textBox).Text = value;
+        Field<TextBox>(textBox).Text = value;
     }
 
     void Tab(int index)
     {
-        C<TabControl>("tabControl1").SelectedIndex = index;
+        Field<TabControl>("tabControl1").SelectedIndex = index;
     }
 
     void FileOk(string dialog, string file)
     {
-        C<FileDialog>(dialog).FileName = file;
-        Raise(C<FileDialog>(dialog), "OnFileOk", new CancelEventArgs());
+        Field<FileDialog>(dialog).FileName = file;
+        Raise(Field<FileDialog>(dialog), "OnFileOk", new CancelEventArgs());
     }
 
     // Runs `open`, which shows a modal window; `act` gets that window, which is closed after.
@@ -123,15 +123,15 @@ public class EditorTests : IDisposable
     public void StartsWithAllTabsAndFilledChoices()
     {
         Assert.Equal(new[] { "Properties", "Design", "Rounds", "Monsters", "Towers", "Clans", "Evolutions" },
-            C<TabControl>("tabControl1").TabPages.Cast<TabPage>().Select(p => p.Text));
-        Assert.Equal(36, C<ComboBox>("comboBox12").Items.Count);
-        Assert.Equal(46, C<ComboBox>("comboBox4").Items.Count);
-        Assert.Equal(25, C<ComboBox>("comboBox5").Items.Count);
-        Assert.Equal(15, C<ComboBox>("comboBox11").Items.Count);
-        Assert.Equal("NORMAL", C<ComboBox>("comboBox14").Items[0]);
-        Assert.Equal("32", C<TextBox>("textBox5").Text);
+            Field<TabControl>("tabControl1").TabPages.Cast<TabPage>().Select(p => p.Text));
+        Assert.Equal(36, Field<ComboBox>("comboBox12").Items.Count);
+        Assert.Equal(46, Field<ComboBox>("comboBox4").Items.Count);
+        Assert.Equal(25, Field<ComboBox>("comboBox5").Items.Count);
+        Assert.Equal(15, Field<ComboBox>("comboBox11").Items.Count);
+        Assert.Equal("NORMAL", Field<ComboBox>("comboBox14").Items[0]);
+        Assert.Equal("32", Field<TextBox>("textBox5").Text);
         Assert.Equal("Map Editor v0.5", form.Text);
-        Assert.False(C<Button>("button9").Enabled);
+        Assert.False(Field<Button>("button9").Enabled);
     }
 
     [Fact]
@@ -143,9 +143,9 @@ public class EditorTests : IDisposable
         Text("textBox33", "300");
         Text("textBox53", "Me");
         Text("textBox55", "1.2");
-        C<CheckBox>("checkBox9").Checked = true;
-        C<CheckBox>("checkBox12").Checked = true;
-        C<RadioButton>("radioButton3").Checked = true;
+        Field<CheckBox>("checkBox9").Checked = true;
+        Field<CheckBox>("checkBox12").Checked = true;
+        Field<RadioButton>("radioButton3").Checked = true;
         string file = Path.GetTempFileName();
         FileOk("saveFileMap", file);
         string xml = File.ReadAllText(file);
@@ -162,11 +162,11 @@ public class EditorTests : IDisposable
     {
         Text("textBox5", "200");
         Assert.Equal(128, map.map_Width);
-        Assert.Equal("128", C<TextBox>("textBox5").Text);
+        Assert.Equal("128", Field<TextBox>("textBox5").Text);
         Text("textBox10", "50");
         Text("textBox10", "5x");
         Assert.Equal(50, map.gold_start);
-        Assert.Equal("50", C<TextBox>("textBox10").Text);
+        Assert.Equal("50", Field<TextBox>("textBox10").Text);
         Text("textBox2", "a\r\nb\r\nc");
         Text("textBox2", "a\r\nb\r\nc\r\nd");
         Assert.Equal("a\r\nb\r\nc", map.welcome);
@@ -177,28 +177,28 @@ public class EditorTests : IDisposable
     {
         Add(3, "button7");
         Add(2, "button5");
-        Assert.Equal("Round 1", C<ListBox>("listBox2").GetItemText(C<ListBox>("listBox2").Items[0]));
-        C<ComboBox>("comboBox1").SelectedIndex = 0;
+        Assert.Equal("Round 1", Field<ListBox>("listBox2").GetItemText(Field<ListBox>("listBox2").Items[0]));
+        Field<ComboBox>("comboBox1").SelectedIndex = 0;
         Text("textBox16", "10");
-        C<ComboBox>("comboBox13").SelectedIndex = 3;
+        Field<ComboBox>("comboBox13").SelectedIndex = 3;
         Text("textBox18", "90");
         Round r = map.rounds[0];
         Assert.Same(map.monsters[0], r.type);
         Assert.Equal(new[] { 10, 3, 90 }, new[] { r.number, r.spawn_rate, r.nextround_delay });
         map.num_paths = 2;
-        C<NumericUpDown>("numericUpDown3").Value = 2;
+        Field<NumericUpDown>("numericUpDown3").Value = 2;
         Text("textBox16", "25");
-        C<ComboBox>("comboBox13").SelectedIndex = 1;
+        Field<ComboBox>("comboBox13").SelectedIndex = 1;
         Assert.Equal(new[] { 10, 25, 3, 1 }, new[] { r.number, r.paths_number[0], r.spawn_rate, r.paths_spawn_rate[0] });
         // a path above num_paths falls back to path 1
-        C<NumericUpDown>("numericUpDown3").Value = 3;
-        Assert.Equal(1, C<NumericUpDown>("numericUpDown3").Value);
-        Assert.Equal("10", C<TextBox>("textBox16").Text);
+        Field<NumericUpDown>("numericUpDown3").Value = 3;
+        Assert.Equal(1, Field<NumericUpDown>("numericUpDown3").Value);
+        Assert.Equal("10", Field<TextBox>("textBox16").Text);
         // choosing another monster on the Monsters tab leaves the round's own
         Add(3, "button7");
         Assert.Same(map.monsters[0], r.type);
         // a removed monster leaves its rounds without one
-        C<ListBox>("listBox3").SelectedIndex = 0;
+        Field<ListBox>("listBox3").SelectedIndex = 0;
         Click("button8");
         Assert.Null(r.type);
     }
@@ -208,23 +208,23 @@ public class EditorTests : IDisposable
     {
         Add(3, "button7");
         Text("textBox28", "Ogre boss");
-        C<ComboBox>("comboBox12").SelectedIndex = 5;
-        C<ComboBox>("comboBox14").SelectedIndex = 1;
-        C<CheckBox>("checkBox11").Checked = true;
+        Field<ComboBox>("comboBox12").SelectedIndex = 5;
+        Field<ComboBox>("comboBox14").SelectedIndex = 1;
+        Field<CheckBox>("checkBox11").Checked = true;
         Text("textBox27", "300");
-        C<ComboBox>("comboBox2").SelectedIndex = 4;
+        Field<ComboBox>("comboBox2").SelectedIndex = 4;
         Monster m = map.monsters[0];
-        Assert.Equal("Ogre boss", C<ListBox>("listBox3").GetItemText(C<ListBox>("listBox3").Items[0]));
+        Assert.Equal("Ogre boss", Field<ListBox>("listBox3").GetItemText(Field<ListBox>("listBox3").Items[0]));
         Assert.Equal(new[] { 5, 9, 2, 300, 4 }, new[] { m.type, m.pal, m.size, m.life, m.speed });
         Click("button10");
-        C<ComboBox>("comboBox10").SelectedIndex = (int)Map.IMM.IMM_SLOW;
+        Field<ComboBox>("comboBox10").SelectedIndex = (int)Map.IMM.IMM_SLOW;
         Text("textBox31", "7");
         Assert.Equal(7, m.immunes[0].param2);
-        Assert.True(C<TextBox>("textBox30").Enabled && C<TextBox>("textBox31").Enabled && C<TextBox>("textBox32").Enabled);
-        C<ComboBox>("comboBox10").SelectedIndex = (int)Map.IMM.IMM_FIRE_RSTNCE;
-        Assert.Equal("Fire resistance :", C<Label>("label35").Text);
-        Assert.True(C<TextBox>("textBox30").Enabled);
-        Assert.False(C<TextBox>("textBox31").Enabled || C<TextBox>("textBox32").Enabled);
+        Assert.True(Field<TextBox>("textBox30").Enabled && Field<TextBox>("textBox31").Enabled && Field<TextBox>("textBox32").Enabled);
+        Field<ComboBox>("comboBox10").SelectedIndex = (int)Map.IMM.IMM_FIRE_RSTNCE;
+        Assert.Equal("Fire resistance :", Field<Label>("label35").Text);
+        Assert.True(Field<TextBox>("textBox30").Enabled);
+        Assert.False(Field<TextBox>("textBox31").Enabled || Field<TextBox>("textBox32").Enabled);
         Click("button11");
         Assert.Empty(m.immunes);
     }
@@ -234,26 +234,26 @@ public class EditorTests : IDisposable
     {
         Add(4, "button12");
         Click("button12");
-        C<ListBox>("listBox4").SelectedIndex = 0;
+        Field<ListBox>("listBox4").SelectedIndex = 0;
         Text("textBox43", "Arrow");
         Text("textBox42", "120");
         Text("textBox42", "12a");
-        C<ComboBox>("comboBox8").SelectedIndex = 2;
-        C<CheckBox>("checkBox4").Checked = true;
+        Field<ComboBox>("comboBox8").SelectedIndex = 2;
+        Field<CheckBox>("checkBox4").Checked = true;
         Tower t = map.towers[0];
         Assert.Equal(120, t.price);
-        Assert.Equal("120", C<TextBox>("textBox42").Text);
+        Assert.Equal("120", Field<TextBox>("textBox42").Text);
         Assert.Equal(Map.A_RELOAD.NORMAL, t.reload);
         Assert.True(t.air);
         Click("button14");
-        C<ComboBox>("comboBox11").SelectedIndex = (int)Map.SP.SP_SLOW;
+        Field<ComboBox>("comboBox11").SelectedIndex = (int)Map.SP.SP_SLOW;
         Text("textBox38", "500");
-        Assert.Equal("Effect time (ms) :", C<Label>("label44").Text);
+        Assert.Equal("Effect time (ms) :", Field<Label>("label44").Text);
         Assert.Equal(500, t.specials[0].param1);
         InDialog(() => Click("button27"), f => Raise(Get<Button>(f, "button1"), "OnClick", EventArgs.Empty));
         Assert.Same(map.towers[1], t.upgrades.Single());
         // the look runs through a sheet's looks, then the next palette
-        t.gfx_idx = C<PictureBox>("pictureBox2").Image.Height / 32 - 1;
+        t.gfx_idx = Field<PictureBox>("pictureBox2").Image.Height / 32 - 1;
         Click("pictureBox2");
         Assert.Equal(new[] { 0, 2 }, new[] { t.gfx_idx, t.pal });
     }
@@ -279,15 +279,15 @@ public class EditorTests : IDisposable
         Add(6, "button20");
         Text("textBox47", "Fire");
         Text("textBox50", "400");
-        C<ComboBox>("comboBox16").SelectedIndex = 4;
+        Field<ComboBox>("comboBox16").SelectedIndex = 4;
         Click("pictureBox8");
-        Assert.Single(C<ComboBox>("comboBox15").Items);
+        Assert.Single(Field<ComboBox>("comboBox15").Items);
         Click("button23");
         Evolution evo = map.evolutions[0];
         Assert.Equal(new[] { 400, 4, 1 }, new[] { evo.price, evo.min_round, evo.build_icon_idx });
         Assert.Same(map.towers[0], evo.towers.Single());
-        Assert.False(C<ComboBox>("comboBox15").Enabled);
-        C<ListBox>("listBox8").SelectedIndex = 0;
+        Assert.False(Field<ComboBox>("comboBox15").Enabled);
+        Field<ListBox>("listBox8").SelectedIndex = 0;
         Click("button24");
         Assert.Empty(evo.towers);
         Click("button23");
@@ -309,16 +309,16 @@ public class EditorTests : IDisposable
         NewMap(20, 10, new Point(2, 1), new Point(5, 4));
         Assert.Equal(40, map.tilemap.tilemap[3][2]);
         Assert.Equal(2, map.waypoints.Count);
-        Assert.Equal("2", C<TextBox>("textBox8").Text);
-        Assert.Equal("20x10", C<TextBox>("textBox52").Text);
-        Assert.Equal(new Size(320, 160), C<PictureBox>("pictureBox10").Image.Size);
+        Assert.Equal("2", Field<TextBox>("textBox8").Text);
+        Assert.Equal("20x10", Field<TextBox>("textBox52").Text);
+        Assert.Equal(new Size(320, 160), Field<PictureBox>("pictureBox10").Image.Size);
         Bitmap minimap = map.minimap;
         Assert.Equal(new Size(58, 62), minimap.Size);
         Assert.Equal(PixelFormat.Format8bppIndexed, minimap.PixelFormat);
-        Assert.False(C<Button>("button9").Enabled);
+        Assert.False(Field<Button>("button9").Enabled);
         Add(2, "button5");
         Add(5, "button16");
-        Assert.True(C<Button>("button9").Enabled);
+        Assert.True(Field<Button>("button9").Enabled);
         Tab(1);
         Click("button33");
         Assert.Null(map.tilemap);
@@ -376,7 +376,7 @@ public class EditorTests : IDisposable
         Click("button7");
         Add(2, "button5");
         Text("textBox15", "Wave A");
-        C<ComboBox>("comboBox1").SelectedIndex = 1;
+        Field<ComboBox>("comboBox1").SelectedIndex = 1;
         Add(4, "button12");
         Add(6, "button20");
         Add(5, "button16");
@@ -402,7 +402,7 @@ public class EditorTests : IDisposable
         NewMap(6, 5, new Point(1, 1), new Point(4, 3));
         Add(3, "button7");
         Add(2, "button5");
-        C<ComboBox>("comboBox1").SelectedIndex = 0;
+        Field<ComboBox>("comboBox1").SelectedIndex = 0;
         Add(4, "button12");
         Click("button12");
         map.towers[0].upgrades.Add(map.towers[1]);
@@ -422,9 +422,9 @@ public class EditorTests : IDisposable
         Assert.Same(m.towers[0], m.evolutions[0].towers.Single());
         Assert.Same(m.evolutions[0], m.clans[0].evolutions.Single());
         Assert.Equal(40, m.tilemap.tilemap[3][2]);
-        Assert.Equal("6x5", C<TextBox>("textBox52").Text);
-        Assert.NotNull(C<PictureBox>("pictureBox10").Image);
-        Assert.True(C<Button>("button9").Enabled);
+        Assert.Equal("6x5", Field<TextBox>("textBox52").Text);
+        Assert.NotNull(Field<PictureBox>("pictureBox10").Image);
+        Assert.True(Field<Button>("button9").Enabled);
         // a file that is not a map leaves the map as it was
         File.WriteAllText(file, "not a map");
         InDialog(() => FileOk("openFileMap", file), f => { });
